@@ -31,8 +31,8 @@ namespace WinBTAgent
 		{
 			_appServiceExit = new AutoResetEvent(false);
 			InitializeAppServiceConnection();
-			// Main blocks here until ServiceClosed sets the event. Without the wait the process
-			// would exit before the asynchronous connection opens or any request arrives.
+			// Main blocks here until ServiceClosed or a failed open sets the event. Without the wait
+			// the process would exit before the asynchronous connection opens or any request arrives.
 			_appServiceExit.WaitOne();
 		}
 
@@ -56,23 +56,27 @@ namespace WinBTAgent
 				case AppServiceConnectionStatus.AppNotInstalled:
 					Console.ForegroundColor = ConsoleColor.Red;
 					Console.WriteLine("The app AppServicesProvider is not installed.");
+					_appServiceExit.Set();
 					return;
 
 				case AppServiceConnectionStatus.AppUnavailable:
 					Console.ForegroundColor = ConsoleColor.Red;
 					Console.WriteLine("The app AppServicesProvider is not available.");
+					_appServiceExit.Set();
 					return;
 
 				case AppServiceConnectionStatus.AppServiceUnavailable:
 					Console.ForegroundColor = ConsoleColor.Red;
 					Console.WriteLine(
 						$"The app AppServicesProvider is installed but it does not provide the app service {_connection.AppServiceName}.");
+					_appServiceExit.Set();
 					return;
 
 				case AppServiceConnectionStatus.Unknown:
 					Console.ForegroundColor = ConsoleColor.Red;
 					Console.WriteLine(
 						$"An unknown error occurred while we were trying to open an AppServiceConnection.");
+					_appServiceExit.Set();
 					break;
 			}
 		}
@@ -86,10 +90,13 @@ namespace WinBTAgent
 		private static async void Connection_RequestReceived(AppServiceConnection sender,
 			AppServiceRequestReceivedEventArgs args)
 		{
+			// The deferral keeps the request open across the awaits below.
+			AppServiceDeferral messageDeferral = args.GetDeferral();
 			ValueSet messageValueSet = args.Request.Message;
 			if (!(messageValueSet.ContainsKey("request") && messageValueSet.ContainsKey("lastDevice")))
 			{
 				await SendUnknownRequestErrorAsync(args.Request, "'request' key was missing from the request message");
+				messageDeferral.Complete();
 				return;
 			}
 
@@ -99,20 +106,24 @@ namespace WinBTAgent
 			{
 				try
 				{
-					// lastDevice is parsed as a decimal Bluetooth address. A parse or lookup
-					// failure lands in the catch below, which only logs.
+					// lastDevice is parsed as a decimal Bluetooth address. A parse, lookup or pairing
+					// failure lands in the catch below, which reports it to the app.
 					BluetoothDevice device = await BluetoothDevice.FromBluetoothAddressAsync(ulong.Parse(lastDevice));
 					if (device != null)
 					{
 						// The device is unpaired first so that the following pairing starts fresh.
 						await tryUnpair(device.DeviceInformation);
-						await PairDevice(device.DeviceInformation);
+						if (!await PairDevice(device.DeviceInformation))
+						{
+							throw new Exception("Device " + lastDevice + " could not be paired");
+						}
 					}
 
 					await SendOKResultAsync(args.Request);
 				}
 				catch (Exception x)
 				{
+					await SendErrorMessageToOtherConnection("Pairing: " + x.Message);
 					Console.WriteLine(x);
 				}
 			}
@@ -155,6 +166,7 @@ namespace WinBTAgent
 
 			Console.ForegroundColor = ConsoleColor.Cyan;
 			Console.WriteLine($"Received message '{request}' with value '{lastDevice}'");
+			messageDeferral.Complete();
 		}
 
 		public static void DisconnectSerialDevice()
@@ -191,7 +203,19 @@ namespace WinBTAgent
 			{
 				string newData = _serialPort.ReadExisting();
 				System.Console.WriteLine("Received data: " + newData);
-				if (_reportSerialData)
+				// The flag is read and the text buffered under the lock that the connect loop holds
+				// while it takes the handshake reply, so no chunk lands in between and is lost.
+				bool reportSerialData;
+				lock (_lockObject)
+				{
+					reportSerialData = _reportSerialData;
+					if (!reportSerialData)
+					{
+						_currentDataBuffer += newData;
+					}
+				}
+
+				if (reportSerialData)
 				{
 					ValueSet serialData = new ValueSet();
 					serialData.Add("type", "serial");
@@ -201,10 +225,6 @@ namespace WinBTAgent
 					_currentDataBuffer = String.Empty;
 					AppServiceResponse response =
 						await _connection.SendMessageAsync(serialData);
-				}
-				else
-				{
-					_currentDataBuffer += newData;
 				}
 			}
 			catch (Exception ex)
@@ -378,12 +398,16 @@ namespace WinBTAgent
 					// probe before the buffer is searched for the marker with an ordinal match.
 					if ((_currentDataBuffer ?? String.Empty).IndexOf("SEACRAFT", StringComparison.Ordinal) >= 0)
 					{
-						string response = _currentDataBuffer;
-						_currentDataBuffer = String.Empty;
-						// From here on, DataReceived forwards each chunk to the app instead of
-						// buffering it. The buffer is cleared first, so the handshake reply is not
-						// sent twice.
-						_reportSerialData = true;
+						string response;
+						lock (_lockObject)
+						{
+							response = _currentDataBuffer;
+							_currentDataBuffer = String.Empty;
+							// From here on, DataReceived forwards each chunk to the app instead of
+							// buffering it. The buffer is cleared first, so the handshake reply is not
+							// sent twice.
+							_reportSerialData = true;
+						}
 						ValueSet serialData = new ValueSet();
 						serialData.Add("type", "status");
 						serialData.Add("value", "connected " + response);
@@ -458,7 +482,7 @@ namespace WinBTAgent
 				}
 			}
 
-			return true;
+			return pairErrorResolved;
 		}
 
 		private static void PairingRequestedHandler(DeviceInformationCustomPairing sender,

@@ -1,8 +1,9 @@
 // Stand-in for the Bluetooth radio, through the Windows Runtime types that the agent uses. Every
-// address answers with a device; which addresses are paired is kept for the life of the process,
-// and each pairing or unpairing prints one "bluetooth: " line.
+// address answers with a device after a short lookup; which addresses are paired is kept for the
+// life of the process, and each pairing or unpairing prints one "bluetooth: " line.
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using Windows.Devices.Enumeration;
 using Windows.Foundation;
 
@@ -15,7 +16,8 @@ namespace Windows.Devices.Bluetooth
 		public static IAsyncOperation<BluetoothDevice> FromBluetoothAddressAsync(ulong bluetoothAddress)
 		{
 			DeviceInformation information = new DeviceInformation { Pairing = new DeviceInformationPairing(bluetoothAddress) };
-			return new CompletedOperation<BluetoothDevice>(new BluetoothDevice { DeviceInformation = information });
+			BluetoothDevice device = new BluetoothDevice { DeviceInformation = information };
+			return new TaskOperation<BluetoothDevice>(Task.Delay(100).ContinueWith(lookup => device));
 		}
 	}
 }

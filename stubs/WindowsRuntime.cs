@@ -2,7 +2,9 @@
 // The AppServiceConnection stands for the app on the other end of the connection, through the
 // console: each line of standard input is one request, a JSON object of string values; messages
 // and responses are printed as "message: " and "response: " with their ValueSet as JSON; the end
-// of standard input closes the service. Every operation completes at once.
+// of standard input closes the service. A request completes when its handler returns or, where the
+// handler took a deferral, when that deferral completes; a response sent after that fails and is not
+// printed. Every operation here completes at once.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -20,18 +22,25 @@ namespace Windows.Foundation
 
 	public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
 
-	internal class CompletedOperation<TResult> : IAsyncOperation<TResult>
+	internal class TaskOperation<TResult> : IAsyncOperation<TResult>
 	{
-		private readonly TResult _result;
+		private readonly Task<TResult> _task;
 
-		public CompletedOperation(TResult result)
+		public TaskOperation(Task<TResult> task)
 		{
-			_result = result;
+			_task = task;
 		}
 
 		public TaskAwaiter<TResult> GetAwaiter()
 		{
-			return Task.FromResult(_result).GetAwaiter();
+			return _task.GetAwaiter();
+		}
+	}
+
+	internal class CompletedOperation<TResult> : TaskOperation<TResult>
+	{
+		public CompletedOperation(TResult result) : base(Task.FromResult(result))
+		{
 		}
 	}
 }
@@ -70,7 +79,8 @@ namespace Windows.ApplicationModel.AppService
 
 	public enum AppServiceResponseStatus
 	{
-		Success
+		Success,
+		Failure
 	}
 
 	public class AppServiceResponse
@@ -84,14 +94,42 @@ namespace Windows.ApplicationModel.AppService
 	public class AppServiceRequestReceivedEventArgs
 	{
 		public AppServiceRequest Request { get; internal set; }
+		internal bool Deferred { get; private set; }
+
+		public AppServiceDeferral GetDeferral()
+		{
+			Deferred = true;
+			return new AppServiceDeferral(Request);
+		}
+	}
+
+	public class AppServiceDeferral
+	{
+		private readonly AppServiceRequest _request;
+
+		internal AppServiceDeferral(AppServiceRequest request)
+		{
+			_request = request;
+		}
+
+		public void Complete()
+		{
+			_request.Completed = true;
+		}
 	}
 
 	public class AppServiceRequest
 	{
 		public ValueSet Message { get; internal set; }
+		internal bool Completed { get; set; }
 
 		public IAsyncOperation<AppServiceResponseStatus> SendResponseAsync(ValueSet message)
 		{
+			if (Completed)
+			{
+				return new CompletedOperation<AppServiceResponseStatus>(AppServiceResponseStatus.Failure);
+			}
+
 			AppServiceConnection.Print("response: ", message);
 			return new CompletedOperation<AppServiceResponseStatus>(AppServiceResponseStatus.Success);
 		}
@@ -133,7 +171,12 @@ namespace Windows.ApplicationModel.AppService
 				}
 
 				AppServiceRequest request = new AppServiceRequest { Message = message };
-				RequestReceived?.Invoke(this, new AppServiceRequestReceivedEventArgs { Request = request });
+				AppServiceRequestReceivedEventArgs args = new AppServiceRequestReceivedEventArgs { Request = request };
+				RequestReceived?.Invoke(this, args);
+				if (!args.Deferred)
+				{
+					request.Completed = true;
+				}
 			}
 
 			ServiceClosed?.Invoke(this, new AppServiceClosedEventArgs());
