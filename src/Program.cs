@@ -142,8 +142,8 @@ namespace WinBTAgent
 			{
 				try
 				{
-						// For writeSerial, the "lastDevice" value carries the text to send.
-						await SerialWrite((string) messageValueSet["lastDevice"]);
+					// For writeSerial, the "lastDevice" value carries the text to send.
+					await SerialWrite(lastDevice);
 				}
 				catch (Exception x)
 				{
