@@ -187,7 +187,7 @@ namespace WinBTAgent
 				{
 					_serialPort.Close();
 				}
-				catch (Exception e)
+				catch (Exception)
 				{
 					// already closed, continue
 				}
@@ -223,8 +223,7 @@ namespace WinBTAgent
 					// Empties the handshake buffer once forwarding is active, so old text is not
 					// matched by a later probe.
 					_currentDataBuffer = String.Empty;
-					AppServiceResponse response =
-						await _connection.SendMessageAsync(serialData);
+					await _connection.SendMessageAsync(serialData);
 				}
 			}
 			catch (Exception ex)
@@ -411,8 +410,7 @@ namespace WinBTAgent
 						ValueSet serialData = new ValueSet();
 						serialData.Add("type", "status");
 						serialData.Add("value", "connected " + response);
-						AppServiceResponse resp =
-							await _connection.SendMessageAsync(serialData);
+						await _connection.SendMessageAsync(serialData);
 						break;
 					}
 					else
